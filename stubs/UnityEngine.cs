@@ -117,7 +117,7 @@ namespace UnityEngine
     public class Renderer : Component { public bool enabled = true; public Material sharedMaterial; }
     public class MeshRenderer : Renderer { public ShadowCastingMode shadowCastingMode; }
     public class MeshFilter : Component { public Mesh sharedMesh; }
-    public struct Bounds { public Vector3 center, size; }
+    public struct Bounds { public Vector3 size; }
 
     public class Mesh : Object
     {
@@ -135,7 +135,7 @@ namespace UnityEngine
                 lo = new Vector3(MathF.Min(lo.x, v.x), MathF.Min(lo.y, v.y), MathF.Min(lo.z, v.z));
                 hi = new Vector3(MathF.Max(hi.x, v.x), MathF.Max(hi.y, v.y), MathF.Max(hi.z, v.z));
             }
-            bounds = new Bounds { center = (lo + hi) * .5f, size = hi - lo };
+            bounds = new Bounds { size = hi - lo };
         }
     }
 
