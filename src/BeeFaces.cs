@@ -124,13 +124,13 @@ public class BeeFaces : MonoBehaviour
 
     private Face DesiredFace()
     {
-        int b = bee.currentBehaviourStateIndex;
+        int state = bee.currentBehaviourStateIndex;
 
         // State 1 is always angry. State 2 is angry only with an override target or a live player
         // within AngryRadius, and crying otherwise.
-        if (b == 1) return Face.Angry;
+        if (state == 1) return Face.Angry;
 
-        if (b == 2)
+        if (state == 2)
             return OverrideTarget(bee) || PlayerNear(Centre(), Plugin.AngryRadius.Value) ? Face.Angry : Face.Crying;
 
         return Face.Neutral;
@@ -264,7 +264,7 @@ public class BeeFaces : MonoBehaviour
         int   state    = bee.currentBehaviourStateIndex;
         bool  neutral  = face == Face.Neutral;
         float radius   = neutral ? 0.35f : 1f;
-        float localize = state switch
+        float jitter   = state switch
         {
             1 => 0.7f,
             0 => 0.25f,
@@ -288,9 +288,9 @@ public class BeeFaces : MonoBehaviour
             // Rotating by spin × dt degrees keeps the direction at unit length.
             dir[i] = Quaternion.AngleAxis(spin[i] * dt, axis[i]) * dir[i];
             float t = now * 0.8f + seed[i];
-            // PerlinNoise returns 0–1. Shifting by 0.5 and scaling by 2·localize gives ±localize
+            // PerlinNoise returns 0–1. Shifting by 0.5 and scaling by 2·jitter gives ±jitter
             // on each axis.
-            Vector3 wobble = new Vector3(Mathf.PerlinNoise(t, seed[i]) - .5f, Mathf.PerlinNoise(seed[i], t) - .5f, Mathf.PerlinNoise(t + 17.3f, t) - .5f) * (2f * localize);
+            Vector3 wobble = new Vector3(Mathf.PerlinNoise(t, seed[i]) - .5f, Mathf.PerlinNoise(seed[i], t) - .5f, Mathf.PerlinNoise(t + 17.3f, t) - .5f) * (2f * jitter);
             Vector3 target = c + dir[i] * radius + wobble;
             pos[i] = Vector3.Lerp(pos[i], target, ease);
 
